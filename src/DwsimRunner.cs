@@ -759,11 +759,14 @@ internal class DwsimRunner
         try
         {
             Home = Path.GetFullPath(args[2]);
+            // The request path is resolved before the working directory changes, like the output
+            // path, so a relative path names a file where the runner was started.
+            string requestPath = Path.GetFullPath(args[0]);
             // The working directory and the resolver are set before the automation assembly is
             // loaded, so its dependencies resolve from the home folder.
             Directory.SetCurrentDirectory(Home);
             AppDomain.CurrentDomain.AssemblyResolve += Resolve;
-            Dictionary<string, object> request = Map(Json.DeserializeObject(File.ReadAllText(Path.GetFullPath(args[0]), Encoding.UTF8)));
+            Dictionary<string, object> request = Map(Json.DeserializeObject(File.ReadAllText(requestPath, Encoding.UTF8)));
             string action = Text(request["action"]);
             object automation = Activator.CreateInstance(Assembly.LoadFrom(Path.Combine(Home, "DWSIM.Automation.dll"))
                 .GetType("DWSIM.Automation.Automation3"));
