@@ -13,7 +13,11 @@ internal class Runner
     internal static readonly string Root = FindRoot();
     internal static readonly string Home = Path.Combine(Root, "build", "dwsim-home");
     internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 33554432 };
-    internal readonly string Folder = Path.Combine(Path.GetTempPath(), "dwsimrunner-" + Guid.NewGuid().ToString("N"));
+    private static readonly string Scratch = Path.Combine(Path.GetTempPath(), "dwsimrunner-tests");
+    internal readonly string Folder = Path.Combine(Scratch, Guid.NewGuid().ToString("N"));
+
+    /// <summary>Each test run starts with an empty scratch folder.</summary>
+    static Runner() { if (Directory.Exists(Scratch)) Directory.Delete(Scratch, true); }
 
     internal Runner() { Directory.CreateDirectory(Folder); }
 
