@@ -14,6 +14,7 @@ namespace DWSIM.Drawing.SkiaSharp
         private readonly List<GraphicObject> objects;
         public float Zoom { get; set; } = 1;
         public SKPoint Origin { get; set; }
+        /// <summary>Kept as set; the stand-in draws no grid.</summary>
         public bool ShowGrid { get; set; } = true;
 
         public GraphicsSurface(IEnumerable<GraphicObject> objects) { this.objects = objects.ToList(); }
@@ -28,12 +29,6 @@ namespace DWSIM.Drawing.SkiaSharp
             using (SKPaint box = new SKPaint { Color = SKColors.DimGray, Style = SKPaintStyle.Stroke, StrokeWidth = 2, IsAntialias = true })
             using (SKPaint text = new SKPaint { Color = SKColors.Black, IsAntialias = true, TextAlign = SKTextAlign.Center })
             {
-                if (ShowGrid)
-                {
-                    SKRect area = canvas.LocalClipBounds;
-                    for (float x = (float)System.Math.Floor(area.Left / 20) * 20; x < area.Right; x += 20) canvas.DrawLine(x, area.Top, x, area.Bottom, box);
-                    for (float y = (float)System.Math.Floor(area.Top / 20) * 20; y < area.Bottom; y += 20) canvas.DrawLine(area.Left, y, area.Right, y, box);
-                }
                 HashSet<ConnectorLine> drawn = new HashSet<ConnectorLine>();
                 foreach (GraphicObject go in objects)
                     foreach (ConnectionPoint port in go.OutputConnectors.Concat(new[] { go.EnergyConnector }))
