@@ -263,10 +263,8 @@ namespace DWSIM.UnitOperations.UnitOperations
         public void SetNumberOfStages(int count)
         {
             Stages.Clear();
-            for (int i = 0; i < count; i++) Stages.Add(new Stage { ID = Text(i + 1) });
+            for (int i = 1; i <= count; i++) Stages.Add(new Stage { ID = i.ToString(CultureInfo.InvariantCulture) });
         }
-
-        private static string Text(int value) { return value.ToString(CultureInfo.InvariantCulture); }
 
         public void CheckConnPos() { GraphicObject.PositionConnectors(); }
 
