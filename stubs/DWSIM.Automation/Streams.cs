@@ -38,11 +38,16 @@ namespace DWSIM.Streams
 
         public void SetOverallComposition(double[] values) { fractions = (double[])values.Clone(); }
 
-        /// <summary>Mass fractions from the mole fractions and molar weights.</summary>
-        private double[] MassFractions()
+        /// <summary>Each compound's mole fraction times its molar weight (g/mol); they add up to the mixture's molar weight.</summary>
+        private double[] WeightedMoles()
         {
             double[] x = GetOverallComposition();
-            double[] weights = Flowsheet.SelectedCompounds.Values.Select((c, i) => x[i] * c.Molar_Weight).ToArray();
+            return Flowsheet.SelectedCompounds.Values.Select((c, i) => x[i] * c.Molar_Weight).ToArray();
+        }
+
+        private double[] MassFractions()
+        {
+            double[] weights = WeightedMoles();
             double total = weights.Sum();
             return weights.Select(w => total == 0 ? 0 : w / total).ToArray();
         }
@@ -50,8 +55,7 @@ namespace DWSIM.Streams
         /// <summary>mol/s</summary>
         public double GetMolarFlow()
         {
-            double[] x = GetOverallComposition();
-            double molarWeight = Flowsheet.SelectedCompounds.Values.Select((c, i) => x[i] * c.Molar_Weight).Sum();
+            double molarWeight = WeightedMoles().Sum();
             return molarWeight == 0 ? 0 : MassFlow / molarWeight * 1000;
         }
 

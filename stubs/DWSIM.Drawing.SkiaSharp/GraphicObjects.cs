@@ -130,7 +130,6 @@ namespace DWSIM.Drawing.SkiaSharp.GraphicObjects
             for (int i = 0; i < inputs; i++) InputConnectors.Add(new ConnectionPoint { ConnectorName = "Inlet" + (i + 1), Type = ConType.ConIn });
             for (int i = 0; i < outputs; i++) OutputConnectors.Add(new ConnectionPoint { ConnectorName = "Outlet" + (i + 1), Type = ConType.ConOut });
             if (energy) EnergyConnector = new ConnectionPoint { ConnectorName = "Energy", Type = ConType.ConEn };
-            PositionConnectors();
         }
 
         /// <summary>
