@@ -483,7 +483,7 @@ internal class DwsimRunner
             object duty = Get(obj, "HeatDuty");
             return duty == null ? null : (object)(-Convert.ToDouble(duty));
         }
-        if (type == "DistillationColumn") return -Convert.ToDouble(Get(obj, "ReboilerDuty")) - Convert.ToDouble(Get(obj, "CondenserDuty"));
+        if (type == "DistillationColumn") return Convert.ToDouble(Get(obj, "ReboilerDuty")) - Convert.ToDouble(Get(obj, "CondenserDuty"));
         if (type == "ShortcutColumn") return Convert.ToDouble(Get(obj, "m_Qb")) - Convert.ToDouble(Get(obj, "m_Qc"));
         // Vessels and any type whose name starts with "Reactor" report DeltaQ unchanged.
         if (type == "Vessel" || type.StartsWith("Reactor")) return Get(obj, "DeltaQ");

@@ -221,7 +221,7 @@ internal class DwsimRunner
         if (type == "HeatExchanger") return -System.Convert.ToDouble(Get(obj, "HeatLoss"));
         if (type == "Heater" || type == "Pump" || type == "Compressor") return Get(obj, "HeatDuty");
         if (type == "Cooler" || type == "Expander") { object value = Get(obj, "HeatDuty"); return value == null ? null : (object)-System.Convert.ToDouble(value); }
-        if (type == "DistillationColumn") return -System.Convert.ToDouble(Get(obj, "ReboilerDuty")) - System.Convert.ToDouble(Get(obj, "CondenserDuty"));
+        if (type == "DistillationColumn") return System.Convert.ToDouble(Get(obj, "ReboilerDuty")) - System.Convert.ToDouble(Get(obj, "CondenserDuty"));
         if (type == "ShortcutColumn") return System.Convert.ToDouble(Get(obj, "m_Qb")) - System.Convert.ToDouble(Get(obj, "m_Qc"));
         if (type == "Vessel" || type.StartsWith("Reactor")) return Get(obj, "DeltaQ");
         return null;
@@ -353,8 +353,9 @@ internal class DwsimRunner
         string output = Path.GetFullPath(args[1]);
         try
         {
+            string requestPath = Path.GetFullPath(args[0]);
             Home = Path.GetFullPath(args[2]); Directory.SetCurrentDirectory(Home); AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Resolve);
-            var request = Map(Json.DeserializeObject(File.ReadAllText(Path.GetFullPath(args[0]), Encoding.UTF8)));
+            var request = Map(Json.DeserializeObject(File.ReadAllText(requestPath, Encoding.UTF8)));
             string action = Text(request["action"]);
             Type type = Assembly.LoadFrom(Path.Combine(Home, "DWSIM.Automation.dll")).GetType("DWSIM.Automation.Automation3");
             object automation = Activator.CreateInstance(type);
@@ -387,7 +388,7 @@ internal class DwsimRunner
                 }
                 foreach (object value in (IEnumerable)Value(request, "updates", new object[0])) { Dictionary<string, object> spec = Map(value); object obj = Find(sim, Text(spec["tag"])); Apply(sim, obj, spec); Advanced(sim, obj, spec); }
                 var calculationErrors = new List<string>();
-                if (action == "inspect" || action == "check") { Call(automation, "SaveFlowsheet", sim, Text(request["save_path"]), true); try { IEnumerable errors = Call(automation, "CalculateFlowsheet2", sim) as IEnumerable; if (errors != null) foreach (object error in errors) calculationErrors.Add(error is Exception ? ((Exception)error).GetBaseException().Message : Text(error)); } catch (TargetInvocationException error) { calculationErrors.Add(error.GetBaseException().Message); } }
+                if (action != "inspect" && action != "check") { Call(automation, "SaveFlowsheet", sim, Text(request["save_path"]), true); try { IEnumerable errors = Call(automation, "CalculateFlowsheet2", sim) as IEnumerable; if (errors != null) foreach (object error in errors) calculationErrors.Add(error is Exception ? ((Exception)error).GetBaseException().Message : Text(error)); } catch (TargetInvocationException error) { calculationErrors.Add(error.GetBaseException().Message); } }
                 var selected = new HashSet<string>(); foreach (object requested in (IEnumerable)Value(request, "object_tags", new object[0])) { Find(sim, Text(requested)); selected.Add(Text(requested)); }
                 result2 = Read(sim, action == "inspect" || action == "check", selected); result2["solver_errors"] = calculationErrors; result2["connections"] = Connections(sim);
                 result2["initialization"] = initialization;
@@ -395,7 +396,7 @@ internal class DwsimRunner
                 result2["reactions"] = ReactionData(sim);
                 if (action == "inspect" || action == "check") { result2["streams"] = null; result2["unit_operations"] = null; }
                 if (calculationErrors.Count > 0) result2["solved"] = false;
-                if (action == "inspect" || action == "check") { string saveAs = Text(request["save_path"]); Call(automation, "SaveFlowsheet", sim, saveAs, true); result2["saved_flowsheet"] = saveAs; }
+                if (action != "inspect" && action != "check") { string saveAs = Text(request["save_path"]); Call(automation, "SaveFlowsheet", sim, saveAs, true); result2["saved_flowsheet"] = saveAs; }
             }
             result2["engine"] = "DWSIM"; result2["version"] = FileVersionInfo.GetVersionInfo(Path.Combine(Home, "DWSIM.exe")).FileVersion; result2["action"] = action; result2["units"] = Dict("temperature", "K", "pressure", "Pa", "mass_flow", "kg/s", "energy_flow", "kW", "composition", "mole fraction");
             File.WriteAllText(output, Json.Serialize(Sanitize(result2)), new UTF8Encoding(false)); return 0;

@@ -164,10 +164,12 @@ public class ConfigurationTests
     {
         Runner runner = new Runner();
         runner.Ok(Create(runner, SpecModel()));
-        Dictionary<string, object> request = Parse("{'action': 'run', 'updates': [{'tag': 'C1', 'parameters': {'MaxIterations': 80}}]}");
+        Dictionary<string, object> request = Parse("{'action': 'run', 'updates': [{'tag': 'C1', 'parameters': {'MaxIterations': 80, 'ReboilerDuty': 500, 'CondenserDuty': 450}}]}");
         request["flowsheet_path"] = request["save_path"] = runner.PathOf("model.dwsim");
-        Dictionary<string, object> column = Settings(runner.Ok(request), "C1");
+        Dictionary<string, object> result = runner.Ok(request);
+        Dictionary<string, object> column = Settings(result, "C1");
         Assert.Equal(80, column["MaxIterations"]);
+        Assert.Equal(50, Number(Tagged(result["unit_operations"], "C1")["net_energy_input_kw"]));
         Assert.False(column.ContainsKey("structured_spec"));
     }
 }
