@@ -96,8 +96,8 @@ internal class DwsimRunner
     /// Returns fallback only when the key is absent; a key present with JSON null yields null, so
     /// callers compare the result with null rather than testing for the key.
     /// </summary>
-    private static object Value(Dictionary<string, object> value, string key, object fallback)
-    { object result; return value.TryGetValue(key, out result) ? result : fallback; }
+    private static object Value(Dictionary<string, object> dictionary, string key, object fallback)
+    { object result; return dictionary.TryGetValue(key, out result) ? result : fallback; }
     /// <summary>
     /// Invariant-culture text form used for every tag, key and number that becomes a string; null
     /// gives "".
@@ -171,7 +171,7 @@ internal class DwsimRunner
     {
         MethodInfo method = null;
         object[] values = null;
-        int exactPriority = int.MaxValue;
+        int fewestConversions = int.MaxValue;
         // Numeric overload selection is order dependent; choose the
         // least-converting arity-compatible method, not the first one.
         foreach (MethodInfo candidate in obj.GetType().GetMethods())
@@ -182,7 +182,7 @@ internal class DwsimRunner
 
             object[] converted = new object[args.Length];
             bool convertible = true;
-            int declared = 0;
+            int conversions = 0;
             for (int i = 0; i < args.Length; i++)
             {
                 try
@@ -191,17 +191,17 @@ internal class DwsimRunner
                     converted[i] = ConvertArg(args[i], parameterType);
                     // Null arguments never count as conversions, so they cannot favour one
                     // overload over another.
-                    if (args[i] != null && !parameterType.IsInstanceOfType(args[i])) declared++;
+                    if (args[i] != null && !parameterType.IsInstanceOfType(args[i])) conversions++;
                 }
                 catch { convertible = false; break; }
             }
 
             // Strict less-than keeps the earliest candidate when conversion counts tie.
-            if (convertible && declared < exactPriority)
+            if (convertible && conversions < fewestConversions)
             {
                 method = candidate;
                 values = converted;
-                exactPriority = declared;
+                fewestConversions = conversions;
             }
         }
 
@@ -507,13 +507,13 @@ internal class DwsimRunner
         ConfigureReactions(sim, model);
         foreach (object item in (IEnumerable)model["objects"])
         {
-            Dictionary<string, object> obj = Map(item);
-            object value = AddObject(sim, Text(obj["type"]), Convert.ToInt32(obj["x"]), Convert.ToInt32(obj["y"]), Text(obj["tag"]));
-            PropertyInfo package_property = Property(value, "PropertyPackage");
+            Dictionary<string, object> spec = Map(item);
+            object obj = AddObject(sim, Text(spec["type"]), Convert.ToInt32(spec["x"]), Convert.ToInt32(spec["y"]), Text(spec["tag"]));
+            PropertyInfo packageProperty = Property(obj, "PropertyPackage");
             // The main package is assigned first; a property_package in the object's own spec,
             // applied next, replaces it.
-            if (package_property != null && package_property.CanWrite) package_property.SetValue(value, package, null);
-            Apply(sim, value, obj);
+            if (packageProperty != null && packageProperty.CanWrite) packageProperty.SetValue(obj, package, null);
+            Apply(sim, obj, spec);
         }
         foreach (object item in (IEnumerable)model["connections"])
         {
@@ -684,9 +684,9 @@ internal class DwsimRunner
                 data["diagnostics"] = Diagnostics(obj);
                 data["input_ports"] = Ports(obj, "InputConnectors");
                 data["output_ports"] = Ports(obj, "OutputConnectors");
-                var ec = Get(Get(obj, "GraphicObject"), "EnergyConnector");
+                object energyConnector = Get(Get(obj, "GraphicObject"), "EnergyConnector");
                 // Null when the graphic has no energy connector.
-                data["energy_connector"] = ec == null ? null : Dict("attached", Get(ec, "IsAttached"), "type", Text(Get(ec, "Type")));
+                data["energy_connector"] = energyConnector == null ? null : Dict("attached", Get(energyConnector, "IsAttached"), "type", Text(Get(energyConnector, "Type")));
             }
             all.Add(data);
         }
@@ -1054,9 +1054,8 @@ internal class DwsimRunner
             foreach (object item in (IEnumerable)Value(metadata, "groups", new object[0]))
             {
                 Dictionary<string, object> group = Map(item);
-                IEnumerable r = (IEnumerable)Value(group, "bounds", new object[0]);
                 List<double> rect = new List<double>();
-                foreach (object value in r) rect.Add(Convert.ToDouble(value));
+                foreach (object value in (IEnumerable)Value(group, "bounds", new object[0])) rect.Add(Convert.ToDouble(value));
                 if (rect.Count != 4) continue;
                 // Tiles step by 1800 across and 1300 down but cover up to 1900 by 1400, so
                 // neighbours overlap by 100; edge tiles are clipped to the group and the loops
@@ -1141,8 +1140,8 @@ internal class DwsimRunner
         foreach (object item in (IEnumerable)plan["groups"])
         {
             Dictionary<string, object> group = Map(item);
-            List<double> b = new List<double>();
-            foreach (object value in (IEnumerable)group["bounds"]) b.Add(Convert.ToDouble(value));
+            List<double> bounds = new List<double>();
+            foreach (object value in (IEnumerable)group["bounds"]) bounds.Add(Convert.ToDouble(value));
             string id = Text(group["id"]);
             foreach (string kind in new[] { "frame", "title" })
             {
@@ -1151,10 +1150,10 @@ internal class DwsimRunner
                 object go = Activator.CreateInstance(Assembly.LoadFrom(Path.Combine(Home, "DWSIM.Drawing.SkiaSharp.dll")).GetType(className));
                 Set(go, "Name", LayoutPrefix + id + "-" + kind);
                 Set(go, "Tag", "");
-                Set(go, "X", b[0]); Set(go, "Y", b[1]);
+                Set(go, "X", bounds[0]); Set(go, "Y", bounds[1]);
                 // The frame takes the group bounds rounded up to whole units, e.g. [0, 0, 100.2,
                 // 50] gives 101 × 50.
-                Set(go, "Width", (int)Math.Ceiling(b[2] - b[0])); Set(go, "Height", (int)Math.Ceiling(b[3] - b[1]));
+                Set(go, "Width", (int)Math.Ceiling(bounds[2] - bounds[0])); Set(go, "Height", (int)Math.Ceiling(bounds[3] - bounds[1]));
                 Set(go, "DrawLabel", false); Font(go);
                 if (kind == "frame")
                 {
@@ -1167,13 +1166,13 @@ internal class DwsimRunner
                     // The title sits 20 right and 12 below the group's corner. Its width is 20 per
                     // title character plus 40, capped at the group width minus 40 and never below
                     // 100; e.g. a 5-character title in a 600-wide group gets 140.
-                    Set(go, "X", b[0] + 20); Set(go, "Y", b[1] + 12);
+                    Set(go, "X", bounds[0] + 20); Set(go, "Y", bounds[1] + 12);
                     // The title text is escaped with SecurityElement.Escape before it is embedded
                     // in the HTML markup.
                     Set(go, "Text", "<div style=\"font-family: 'Microsoft YaHei', SimSun, sans-serif; font-size: 18px; color: #26465a;\">"
                         + System.Security.SecurityElement.Escape(Text(group["title"])) + "</div>");
                     Set(go, "Size", 18.0); Set(go, "Color", SkiaSharp.SKColor.Parse("#26465a"));
-                    Set(go, "Height", 40); Set(go, "Width", Math.Max(100, Math.Min((int)Math.Ceiling(b[2]-b[0]-40), Text(group["title"]).Length * 20 + 40)));
+                    Set(go, "Height", 40); Set(go, "Width", Math.Max(100, Math.Min((int)Math.Ceiling(bounds[2]-bounds[0]-40), Text(group["title"]).Length * 20 + 40)));
                 }
                 // The SaveData elements are wrapped in one GraphicObject element and written
                 // without formatting.
@@ -1273,8 +1272,8 @@ internal class DwsimRunner
     /// </summary>
     private static object PairData(object sim, object pp, string model, string a, string b, bool create)
     {
-        object models = InteractionModel(pp, model);
-        IDictionary table = Get(models, "InteractionParameters") as IDictionary;
+        object interactionModel = InteractionModel(pp, model);
+        IDictionary table = Get(interactionModel, "InteractionParameters") as IDictionary;
         if (table == null) return null;
         IDictionary selected = (IDictionary)Get(sim, "SelectedCompounds");
         string[] first = {a, Text(Get(selected[a], "CAS_Number"))};
@@ -1287,14 +1286,14 @@ internal class DwsimRunner
         }
 
         if (!create) return null;
-        string px = a, py = b;
-        if (model == "PR" || model == "SRK") { px = first[1]; py = second[1]; }
+        string rowKey = a, pairKey = b;
+        if (model == "PR" || model == "SRK") { rowKey = first[1]; pairKey = second[1]; }
         // A missing row is created from the table's value type, and the pair from the row's value
         // type.
-        if (!table.Contains(px)) table[px] = Activator.CreateInstance(table.GetType().GetGenericArguments()[1]);
-        IDictionary row = (IDictionary)table[px];
+        if (!table.Contains(rowKey)) table[rowKey] = Activator.CreateInstance(table.GetType().GetGenericArguments()[1]);
+        IDictionary row = (IDictionary)table[rowKey];
         object pair = Activator.CreateInstance(row.GetType().GetGenericArguments()[1]);
-        row[py] = pair;
+        row[pairKey] = pair;
         return pair;
     }
 
@@ -1308,7 +1307,7 @@ internal class DwsimRunner
     private static void ConfigurePackages(object sim, IEnumerable specs)
     {
         Dictionary<string, object> stored = Map(ConfigurationMetadata(sim));
-        foreach (object item in (IEnumerable)specs)
+        foreach (object item in specs)
         {
             Dictionary<string, object> spec = Map(item);
             string key = Text(spec["key"]);
@@ -1324,8 +1323,8 @@ internal class DwsimRunner
                 throw new ArgumentException("Existing package key has a different model: " + key);
             foreach (object raw in (IEnumerable)Value(spec, "interactions", new object[0]))
             {
-                Dictionary<string, object> item2 = Map(raw);
-                string a = Text(item2["compound1"]), b = Text(item2["compound2"]), model = Text(item2["model"]);
+                Dictionary<string, object> interaction = Map(raw);
+                string a = Text(interaction["compound1"]), b = Text(interaction["compound2"]), model = Text(interaction["model"]);
                 if (ModelName(package) != model) throw new ArgumentException("Interaction model does not match property package: " + key);
                 // E.g. when the table holds only B→A, a request for A→B is rejected instead of
                 // creating an opposite entry; when neither exists, A→B is created.
@@ -1333,7 +1332,7 @@ internal class DwsimRunner
                     throw new ArgumentException("Use the compound orientation returned by inspect for " + b + " / " + a);
                 object pair = PairData(sim, package, model, a, b, true);
                 if (pair == null) throw new ArgumentException("Unsupported interaction model: " + model);
-                foreach (KeyValuePair<string, object> parameter in Map(item2["parameters"]))
+                foreach (KeyValuePair<string, object> parameter in Map(interaction["parameters"]))
                 {
                     if (!Scalars(pair).ContainsKey(parameter.Key) || !(Scalars(pair)[parameter.Key] is double))
                         throw new ArgumentException("Inspect numeric interaction member before setting: " + parameter.Key);
@@ -1498,7 +1497,7 @@ internal class DwsimRunner
     private static object Settings(object obj)
     {
         Dictionary<string, object> result = Dict();
-        foreach (object item in Parameters(obj)) { Dictionary<string, object> p = Map(item); result[Text(p["name"])] = p["value"]; }
+        foreach (object item in Parameters(obj)) { Dictionary<string, object> parameter = Map(item); result[Text(parameter["name"])] = parameter["value"]; }
         IDictionary specs = Get(obj, "Specs") as IDictionary;
         if (specs != null)
         {
@@ -1596,14 +1595,14 @@ internal class DwsimRunner
             Dictionary<string, object> spec = Value(obj, "spec", null) as Dictionary<string, object>;
             if (spec == null || Text(spec["mode"]) != "column") continue;
             Dictionary<string, object> column = Map(spec["column"]);
-            string m = Text(obj["tag"]); object value = Find(sim, m); int count = Convert.ToInt32(column["stages"]);
-            if (Convert.ToInt32(Get(value, "NumberOfStages")) != count) Call(value, "SetNumberOfStages", count);
-            if (Text(link["target"]) == m && Map(column["feed_stages"]).ContainsKey(Text(link["source"])))
-            { Call(value, "ConnectFeed", Find(sim, Text(link["source"])), Convert.ToInt32(Map(column["feed_stages"])[Text(link["source"])]) - 1); return true; }
-            if (Text(link["source"]) == m && Text(link["target"]) == Text(column["distillate_stream"]))
-            { Call(value, "ConnectDistillate", Find(sim, Text(link["target"]))); return true; }
-            if (Text(link["source"]) == m && Text(link["target"]) == Text(column["bottoms_stream"]))
-            { Call(value, "ConnectBottoms", Find(sim, Text(link["target"]))); return true; }
+            string tag = Text(obj["tag"]); object unit = Find(sim, tag); int count = Convert.ToInt32(column["stages"]);
+            if (Convert.ToInt32(Get(unit, "NumberOfStages")) != count) Call(unit, "SetNumberOfStages", count);
+            if (Text(link["target"]) == tag && Map(column["feed_stages"]).ContainsKey(Text(link["source"])))
+            { Call(unit, "ConnectFeed", Find(sim, Text(link["source"])), Convert.ToInt32(Map(column["feed_stages"])[Text(link["source"])]) - 1); return true; }
+            if (Text(link["source"]) == tag && Text(link["target"]) == Text(column["distillate_stream"]))
+            { Call(unit, "ConnectDistillate", Find(sim, Text(link["target"]))); return true; }
+            if (Text(link["source"]) == tag && Text(link["target"]) == Text(column["bottoms_stream"]))
+            { Call(unit, "ConnectBottoms", Find(sim, Text(link["target"]))); return true; }
         }
 
         return false;
