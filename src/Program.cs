@@ -30,7 +30,7 @@ internal class DwsimRunner
         return result;
     }
     private static Dictionary<string, object> Map(object value) { return (Dictionary<string, object>)value; }
-    private static object Value(Dictionary<string, object> value, string key, object fallback) { object result; return value.TryGetValue(key, out result) ? result : fallback; }
+    private static object Value(Dictionary<string, object> dictionary, string key, object fallback) { object result; return dictionary.TryGetValue(key, out result) ? result : fallback; }
     private static string Text(object value) { return System.Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""; }
 
     private static PropertyInfo Property(object obj, string name)
@@ -67,24 +67,24 @@ internal class DwsimRunner
     {
         MethodInfo selected = null;
         object[] converted = null;
-        int bestExactness = int.MaxValue;
+        int fewestConversions = int.MaxValue;
         foreach (MethodInfo method in obj.GetType().GetMethods())
         {
             if (method.Name != name || method.GetParameters().Length != args.Length) continue;
             object[] candidate = new object[args.Length];
             bool success = true;
-            int exactness = 0;
+            int conversions = 0;
             for (int i = 0; i < args.Length; i++)
             {
                 try
                 {
                     Type target = method.GetParameters()[i].ParameterType;
                     candidate[i] = ConvertArg(args[i], target);
-                    if (args[i] != null && !target.IsInstanceOfType(args[i])) exactness++;
+                    if (args[i] != null && !target.IsInstanceOfType(args[i])) conversions++;
                 }
                 catch { success = false; break; }
             }
-            if (success && exactness < bestExactness) { selected = method; converted = candidate; bestExactness = exactness; }
+            if (success && conversions < fewestConversions) { selected = method; converted = candidate; fewestConversions = conversions; }
         }
         if (selected != null) return selected.Invoke(obj, converted);
         throw new MissingMethodException(obj.GetType().FullName, name);
@@ -99,18 +99,12 @@ internal class DwsimRunner
     private static object Find(object sim, string tag)
     {
         object result = null;
-        IDictionaryEnumerator items = Objects(sim).GetEnumerator();
-        try
+        foreach (DictionaryEntry item in Objects(sim))
         {
-            while (items.MoveNext())
-            {
-                DictionaryEntry item = (DictionaryEntry)items.Current;
-                if (Tag(item.Value) != tag && Text(Get(item.Value, "Name")) != tag) continue;
-                if (result != null && result != item.Value) throw new ArgumentException("Ambiguous object tag: " + tag);
-                result = item.Value;
-            }
+            if (Tag(item.Value) != tag && Text(Get(item.Value, "Name")) != tag) continue;
+            if (result != null && result != item.Value) throw new ArgumentException("Ambiguous object tag: " + tag);
+            result = item.Value;
         }
-        finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
         if (result == null) throw new ArgumentException("Object not found: " + tag);
         return result;
     }
@@ -168,7 +162,7 @@ internal class DwsimRunner
             string[] compounds = (string[])Call(obj, "GetCompoundNames");
             if (fractions.Count != compounds.Length) throw new ArgumentException("List all selected compounds for " + Tag(obj));
             double[] values = new double[compounds.Length]; for (int i = 0; i < compounds.Length; i++) values[i] = System.Convert.ToDouble(fractions[compounds[i]], CultureInfo.InvariantCulture);
-            Call(obj, "SetOverallComposition", (object)values);
+            Call(obj, "SetOverallComposition", values);
         }
         var names = new HashSet<string>(); foreach (object parameterObject in Parameters(obj)) names.Add(Text(Map(parameterObject)["name"]));
         foreach (var parameter in Map(Value(spec, "parameters", Dict())))
@@ -188,29 +182,23 @@ internal class DwsimRunner
     {
         var result = new List<object>();
         var seen = new HashSet<string>();
-        IDictionaryEnumerator items = Objects(sim).GetEnumerator();
-        try
+        foreach (DictionaryEntry item in Objects(sim))
         {
-            while (items.MoveNext())
-            {
-                DictionaryEntry item = (DictionaryEntry)items.Current;
-                var graphic = Get(item.Value, "GraphicObject");
-                var connectors = new List<object>();
-                foreach (string name in new[] { "InputConnectors", "OutputConnectors" }) if (Get(graphic, name) is IEnumerable) foreach (object connector in (IEnumerable)Get(graphic, name)) connectors.Add(connector);
-                connectors.Add(Get(graphic, "EnergyConnector"));
-                foreach (object connector in connectors)
-                {
-                    if (connector == null || !object.Equals(Get(connector, "IsAttached"), true)) continue;
-                    object link = Get(connector, "AttachedConnector");
-                    string source = Text(Get(Get(link, "AttachedFrom"), "Tag"));
-                    string target = Text(Get(Get(link, "AttachedTo"), "Tag"));
-                    string key = source + "|" + target;
-                    if (source == "" || target == "" || !seen.Add(key)) continue;
-                    result.Add(Dict("source", source, "target", target, "source_port", Get(link, "AttachedFromConnectorIndex"), "target_port", Get(link, "AttachedToConnectorIndex")));
-                }
-            }
+        var graphic = Get(item.Value, "GraphicObject");
+        var connectors = new List<object>();
+        foreach (string name in new[] { "InputConnectors", "OutputConnectors" }) if (Get(graphic, name) is IEnumerable) foreach (object connector in (IEnumerable)Get(graphic, name)) connectors.Add(connector);
+        connectors.Add(Get(graphic, "EnergyConnector"));
+        foreach (object connector in connectors)
+        {
+            if (connector == null || !object.Equals(Get(connector, "IsAttached"), true)) continue;
+            object link = Get(connector, "AttachedConnector");
+            string source = Text(Get(Get(link, "AttachedFrom"), "Tag"));
+            string target = Text(Get(Get(link, "AttachedTo"), "Tag"));
+            string key = source + "|" + target;
+            if (source == "" || target == "" || !seen.Add(key)) continue;
+            result.Add(Dict("source", source, "target", target, "source_port", Get(link, "AttachedFromConnectorIndex"), "target_port", Get(link, "AttachedToConnectorIndex")));
         }
-        finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
+        }
         return result;
     }
     private static object NetEnergy(object obj)
@@ -253,43 +241,34 @@ internal class DwsimRunner
     private static Dictionary<string, object> Read(object sim, bool inspect, HashSet<string> selected)
     {
         var streams = new List<object>(); var units = new List<object>(); var energyStreams = new List<object>(); var objects = new List<object>(); var packages = new List<object>(); var errors = new List<string>();
-        IDictionaryEnumerator items = Objects(sim).GetEnumerator();
-        try
+        foreach (DictionaryEntry item in Objects(sim))
         {
-            while (items.MoveNext())
-        {
-            DictionaryEntry item = (DictionaryEntry)items.Current; object obj = item.Value; string type = obj.GetType().Name; if (inspect && selected.Count > 0 && !selected.Contains(Tag(obj)) && !selected.Contains(Text(Get(obj, "Name")))) continue;
+            object obj = item.Value; string type = obj.GetType().Name; if (inspect && selected.Count > 0 && !selected.Contains(Tag(obj)) && !selected.Contains(Text(Get(obj, "Name")))) continue;
             var record = Dict("tag", Tag(obj), "name", Text(Get(obj, "Name")), "type", type, "calculated", Get(Get(obj, "GraphicObject"), "Calculated"), "error", Text(Get(obj, "ErrorMessage")));
             record["property_package_id"] = Text(Get(Get(obj, "PropertyPackage"), "UniqueID"));
             if (type == "MaterialStream")
             {
                 record["temperature_k"] = Optional(obj, "GetTemperature"); record["pressure_pa"] = Optional(obj, "GetPressure"); record["mass_flow_kg_s"] = Optional(obj, "GetMassFlow"); record["compounds"] = Optional(obj, "GetCompoundNames"); record["mole_fractions"] = Optional(obj, "GetOverallComposition"); record["molar_flow_mol_s"] = Optional(obj, "GetMolarFlow"); record["specific_enthalpy_kj_kg"] = Optional(obj, "GetMassEnthalpy");
                 if (record["specific_enthalpy_kj_kg"] != null && record["mass_flow_kg_s"] != null) record["enthalpy_flow_kw"] = System.Convert.ToDouble(record["specific_enthalpy_kj_kg"]) * System.Convert.ToDouble(record["mass_flow_kg_s"]);
-                var phases = Dict(); var mass = Dict(); var molarMasses = Dict(); double formation = 0; bool complete = true; bool elementsComplete = true;
+                var componentFlows = Dict(); var elementFlows = Dict(); var molarMasses = Dict(); double formation = 0; bool complete = true; bool elementsComplete = true;
                 foreach (string compound in (string[])record["compounds"])
                 {
-                    double flow = System.Convert.ToDouble(Call(obj, "GetCompoundMassFlow", compound)); phases[compound] = flow;
-                    object data = ((IDictionary)Get(sim, "SelectedCompounds"))[(object)compound];
+                    double flow = System.Convert.ToDouble(Call(obj, "GetCompoundMassFlow", compound)); componentFlows[compound] = flow;
+                    object data = ((IDictionary)Get(sim, "SelectedCompounds"))[compound];
                     double molarMass = System.Convert.ToDouble(Get(data, "Molar_Weight")); molarMasses[compound] = molarMass;
                     IDictionary elements = Get(data, "Elements") as IDictionary;
                     if (elements == null || elements.Count == 0) elementsComplete = false;
                     if (elements != null)
                     {
-                        IDictionaryEnumerator items2 = elements.GetEnumerator();
-                        try
+                        foreach (DictionaryEntry entry in elements)
                         {
-                            while (items2.MoveNext())
-                            {
-                                DictionaryEntry item2 = (DictionaryEntry)items2.Current;
-                                string element = Text(item2.Key);
-                                mass[element] = (mass.ContainsKey(element) ? System.Convert.ToDouble(mass[element]) : 0.0) + flow / molarMass * 1000 * System.Convert.ToDouble(item2.Value);
-                            }
+                            string element = Text(entry.Key);
+                            elementFlows[element] = (elementFlows.ContainsKey(element) ? System.Convert.ToDouble(elementFlows[element]) : 0.0) + flow / molarMass * 1000 * System.Convert.ToDouble(entry.Value);
                         }
-                        finally { IDisposable disposable = items2 as IDisposable; if (disposable != null) disposable.Dispose(); }
                     }
                     object value = Get(data, "IG_Enthalpy_of_Formation_25C"); if (value == null) complete = false; else formation += flow * System.Convert.ToDouble(value);
                 }
-                record["component_mass_flows_kg_s"] = phases; record["molecular_weights_g_mol"] = molarMasses; record["element_flows_mol_s"] = mass; record["element_data_complete"] = elementsComplete;
+                record["component_mass_flows_kg_s"] = componentFlows; record["molecular_weights_g_mol"] = molarMasses; record["element_flows_mol_s"] = elementFlows; record["element_data_complete"] = elementsComplete;
                 if (complete && record.ContainsKey("enthalpy_flow_kw")) record["total_enthalpy_flow_kw"] = System.Convert.ToDouble(record["enthalpy_flow_kw"]) + formation;
                 if (!inspect)
                 {
@@ -302,8 +281,8 @@ internal class DwsimRunner
                         double value = record[key] == null ? double.NaN : System.Convert.ToDouble(record[key]);
                         if (double.IsNaN(value) || double.IsInfinity(value) || (key == "mass_flow_kg_s" ? value < 0 : value <= 0)) valid = false;
                     }
-                    double[] fractions = record["mole_fractions"] as double[]; string[] compounds2 = record["compounds"] as string[]; double sum = 0;
-                    if (fractions == null || compounds2 == null || fractions.Length != compounds2.Length || fractions.Length == 0) valid = false;
+                    double[] fractions = record["mole_fractions"] as double[]; string[] compounds = record["compounds"] as string[]; double sum = 0;
+                    if (fractions == null || compounds == null || fractions.Length != compounds.Length || fractions.Length == 0) valid = false;
                     else
                     {
                         foreach (double fraction in fractions) { if (double.IsNaN(fraction) || double.IsInfinity(fraction) || fraction < -1e-10 || fraction > 1.0000000001) valid = false; sum += fraction; }
@@ -322,8 +301,6 @@ internal class DwsimRunner
             objects.Add(record);
         }
         foreach (DictionaryEntry item in (IDictionary)Get(sim, "PropertyPackages")) packages.Add(Dict("id", Text(item.Key), "key", Text(Get(item.Value, "Tag")), "name", Text(Get(item.Value, "ComponentName")), "type", item.Value.GetType().Name, "interactions", Interactions(sim, item.Value)));
-        }
-        finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
         return Dict("solved", System.Convert.ToBoolean(Get(sim, "Solved")), "error", Text(Get(sim, "ErrorMessage")), "stream_count", streams.Count, "unit_count", units.Count, "streams", streams, "unit_operations", units, "energy_streams", inspect ? null : energyStreams, "objects", inspect ? objects : null, "property_packages", packages, "result_errors", errors, "total_objects", Objects(sim).Count);
     }
     private static object Sanitize(object value)
@@ -333,9 +310,7 @@ internal class DwsimRunner
         if (value is IDictionary)
         {
             var result = Dict();
-            IDictionaryEnumerator items = ((IDictionary)value).GetEnumerator();
-            try { while (items.MoveNext()) { DictionaryEntry item = (DictionaryEntry)items.Current; result[Text(item.Key)] = Sanitize(item.Value); } }
-            finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
+            foreach (DictionaryEntry item in (IDictionary)value) result[Text(item.Key)] = Sanitize(item.Value);
             return result;
         }
         if (value is IEnumerable)
@@ -354,52 +329,47 @@ internal class DwsimRunner
         try
         {
             string requestPath = Path.GetFullPath(args[0]);
-            Home = Path.GetFullPath(args[2]); Directory.SetCurrentDirectory(Home); AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Resolve);
+            Home = Path.GetFullPath(args[2]); Directory.SetCurrentDirectory(Home); AppDomain.CurrentDomain.AssemblyResolve += Resolve;
             var request = Map(Json.DeserializeObject(File.ReadAllText(requestPath, Encoding.UTF8)));
             string action = Text(request["action"]);
             Type type = Assembly.LoadFrom(Path.Combine(Home, "DWSIM.Automation.dll")).GetType("DWSIM.Automation.Automation3");
             object automation = Activator.CreateInstance(type);
             object sim = action == "create" || action == "catalog" || (action == "check" && Value(request, "model", null) != null) ? Call(automation, "CreateFlowsheet") : Call(automation, "LoadFlowsheet", Text(request["flowsheet_path"]));
-            Dictionary<string, object> result2;
+            Dictionary<string, object> result;
             if (action == "catalog")
             {
                 var compounds = new List<object>();
                 IDictionary values = (IDictionary)Get(sim, "AvailableCompounds");
-                IDictionaryEnumerator items = values.GetEnumerator();
-                try
-                {
-                    while (items.MoveNext()) { DictionaryEntry item = (DictionaryEntry)items.Current; compounds.Add(Dict("name", Text(item.Key), "cas", Text(Get(item.Value, "CAS_Number")), "formula", Text(Get(item.Value, "Formula")))); }
-                }
-                finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
-                result2 = Dict("compounds", compounds, "property_packages", Call(sim, "GetAvailablePropertyPackages"), "object_types", Creatable);
+                foreach (DictionaryEntry item in values) compounds.Add(Dict("name", Text(item.Key), "cas", Text(Get(item.Value, "CAS_Number")), "formula", Text(Get(item.Value, "Formula"))));
+                result = Dict("compounds", compounds, "property_packages", Call(sim, "GetAvailablePropertyPackages"), "object_types", Creatable);
             }
             else
             {
                 if (action == "create" || (action == "check" && Value(request, "model", null) != null)) Build(sim, Map(request["model"]));
                 ConfigurePackages(sim, (IEnumerable)Value(request, "property_packages", new object[0]));
                 var initialization = new List<object>();
-                foreach (object phase in (IEnumerable)Value(request, "initialization", new object[0]))
+                foreach (object stage in (IEnumerable)Value(request, "initialization", new object[0]))
                 {
-                    foreach (object value in (IEnumerable)phase) { Dictionary<string, object> spec = Map(value); object obj = Find(sim, Text(spec["tag"])); Apply(sim, obj, spec); Advanced(sim, obj, spec); }
-                    var extraErrors = new List<string>();
-                    try { IEnumerable extra = Call(automation, "CalculateFlowsheet2", sim) as IEnumerable; if (extra != null) foreach (object error in extra) extraErrors.Add(error is Exception ? ((Exception)error).GetBaseException().Message : Text(error)); }
-                    catch (TargetInvocationException error) { extraErrors.Add(error.GetBaseException().Message); }
-                    var result = Read(sim, false, new HashSet<string>()); result["solver_errors"] = extraErrors; result["connections"] = Connections(sim); initialization.Add(result);
+                    foreach (object value in (IEnumerable)stage) { Dictionary<string, object> spec = Map(value); object obj = Find(sim, Text(spec["tag"])); Apply(sim, obj, spec); Advanced(sim, obj, spec); }
+                    var stageErrors = new List<string>();
+                    try { IEnumerable errors = Call(automation, "CalculateFlowsheet2", sim) as IEnumerable; if (errors != null) foreach (object error in errors) stageErrors.Add(error is Exception ? ((Exception)error).GetBaseException().Message : Text(error)); }
+                    catch (TargetInvocationException error) { stageErrors.Add(error.GetBaseException().Message); }
+                    var snapshot = Read(sim, false, new HashSet<string>()); snapshot["solver_errors"] = stageErrors; snapshot["connections"] = Connections(sim); initialization.Add(snapshot);
                 }
                 foreach (object value in (IEnumerable)Value(request, "updates", new object[0])) { Dictionary<string, object> spec = Map(value); object obj = Find(sim, Text(spec["tag"])); Apply(sim, obj, spec); Advanced(sim, obj, spec); }
                 var calculationErrors = new List<string>();
                 if (action != "inspect" && action != "check") { Call(automation, "SaveFlowsheet", sim, Text(request["save_path"]), true); try { IEnumerable errors = Call(automation, "CalculateFlowsheet2", sim) as IEnumerable; if (errors != null) foreach (object error in errors) calculationErrors.Add(error is Exception ? ((Exception)error).GetBaseException().Message : Text(error)); } catch (TargetInvocationException error) { calculationErrors.Add(error.GetBaseException().Message); } }
                 var selected = new HashSet<string>(); foreach (object requested in (IEnumerable)Value(request, "object_tags", new object[0])) { Find(sim, Text(requested)); selected.Add(Text(requested)); }
-                result2 = Read(sim, action == "inspect" || action == "check", selected); result2["solver_errors"] = calculationErrors; result2["connections"] = Connections(sim);
-                result2["initialization"] = initialization;
-                result2["configuration_metadata"] = ConfigurationMetadata(sim);
-                result2["reactions"] = ReactionData(sim);
-                if (action == "inspect" || action == "check") { result2["streams"] = null; result2["unit_operations"] = null; }
-                if (calculationErrors.Count > 0) result2["solved"] = false;
-                if (action != "inspect" && action != "check") { string saveAs = Text(request["save_path"]); Call(automation, "SaveFlowsheet", sim, saveAs, true); result2["saved_flowsheet"] = saveAs; }
+                result = Read(sim, action == "inspect" || action == "check", selected); result["solver_errors"] = calculationErrors; result["connections"] = Connections(sim);
+                result["initialization"] = initialization;
+                result["configuration_metadata"] = ConfigurationMetadata(sim);
+                result["reactions"] = ReactionData(sim);
+                if (action == "inspect" || action == "check") { result["streams"] = null; result["unit_operations"] = null; }
+                if (calculationErrors.Count > 0) result["solved"] = false;
+                if (action != "inspect" && action != "check") { string saveAs = Text(request["save_path"]); Call(automation, "SaveFlowsheet", sim, saveAs, true); result["saved_flowsheet"] = saveAs; }
             }
-            result2["engine"] = "DWSIM"; result2["version"] = FileVersionInfo.GetVersionInfo(Path.Combine(Home, "DWSIM.exe")).FileVersion; result2["action"] = action; result2["units"] = Dict("temperature", "K", "pressure", "Pa", "mass_flow", "kg/s", "energy_flow", "kW", "composition", "mole fraction");
-            File.WriteAllText(output, Json.Serialize(Sanitize(result2)), new UTF8Encoding(false)); return 0;
+            result["engine"] = "DWSIM"; result["version"] = FileVersionInfo.GetVersionInfo(Path.Combine(Home, "DWSIM.exe")).FileVersion; result["action"] = action; result["units"] = Dict("temperature", "K", "pressure", "Pa", "mass_flow", "kg/s", "energy_flow", "kW", "composition", "mole fraction");
+            File.WriteAllText(output, Json.Serialize(Sanitize(result)), new UTF8Encoding(false)); return 0;
         }
         catch (Exception error) { string message = error.GetBaseException().ToString(); Console.Error.WriteLine(message); File.WriteAllText(output, Json.Serialize(Dict("solved", false, "error", message)), new UTF8Encoding(false)); return 1; }
     }
@@ -419,12 +389,7 @@ internal class DwsimRunner
     }
     private static object Package(object sim, string id)
     {
-        IDictionaryEnumerator packages = ((IDictionary)Get(sim, "PropertyPackages")).GetEnumerator();
-        try
-        {
-            while (packages.MoveNext()) { DictionaryEntry item = (DictionaryEntry)packages.Current; if (Text(item.Key) == id || Text(Get(item.Value, "Tag")) == id || Text(Get(item.Value, "UniqueID")) == id) return item.Value; }
-        }
-        finally { IDisposable disposable = packages as IDisposable; if (disposable != null) disposable.Dispose(); }
+        foreach (DictionaryEntry item in (IDictionary)Get(sim, "PropertyPackages")) if (Text(item.Key) == id || Text(Get(item.Value, "Tag")) == id || Text(Get(item.Value, "UniqueID")) == id) return item.Value;
         throw new ArgumentException("Unknown property package key: " + id);
     }
     private static IDictionary<string, object> Metadata(object sim) { return (IDictionary<string, object>)Get(sim, "ExtraProperties"); }
@@ -436,18 +401,18 @@ internal class DwsimRunner
     private static object InteractionModel(object pp, string name) { return Get(pp, name == "PR" ? "m_pr" : (name == "SRK" ? "m_srk" : "m_uni")); }
     private static object PairData(object sim, object pp, string model, string a, string b, bool create)
     {
-        object models = InteractionModel(pp, model);
-        IDictionary data = Get(models, "InteractionParameters") as IDictionary;
+        object interactionModel = InteractionModel(pp, model);
+        IDictionary data = Get(interactionModel, "InteractionParameters") as IDictionary;
         if (data == null) return null;
         IDictionary compounds = (IDictionary)Get(sim, "SelectedCompounds");
-        string[] first = new[] { a, Text(Get(compounds[(object)a], "CAS_Number")) };
-        string[] second = new[] { b, Text(Get(compounds[(object)b], "CAS_Number")) };
-        foreach (string x in first) foreach (string y in second) if (data.Contains((object)x)) { IDictionary inner = (IDictionary)data[(object)x]; if (inner.Contains((object)y)) return inner[(object)y]; }
+        string[] first = new[] { a, Text(Get(compounds[a], "CAS_Number")) };
+        string[] second = new[] { b, Text(Get(compounds[b], "CAS_Number")) };
+        foreach (string x in first) foreach (string y in second) if (data.Contains(x)) { IDictionary inner = (IDictionary)data[x]; if (inner.Contains(y)) return inner[y]; }
         if (!create) return null;
         string leftName = a, rightName = b;
         if (model == "PR" || model == "SRK") { leftName = first[1]; rightName = second[1]; }
-        if (!data.Contains((object)leftName)) data[(object)leftName] = Activator.CreateInstance(data.GetType().GetGenericArguments()[1]);
-        IDictionary leftData = (IDictionary)data[(object)leftName]; object created = Activator.CreateInstance(leftData.GetType().GetGenericArguments()[1]); leftData[(object)rightName] = created; return created;
+        if (!data.Contains(leftName)) data[leftName] = Activator.CreateInstance(data.GetType().GetGenericArguments()[1]);
+        IDictionary leftData = (IDictionary)data[leftName]; object created = Activator.CreateInstance(leftData.GetType().GetGenericArguments()[1]); leftData[rightName] = created; return created;
     }
     private static void ConfigurePackages(object sim, IEnumerable specs)
     {
@@ -480,15 +445,13 @@ internal class DwsimRunner
             double molecularMass = 0; bool elementsComplete = true;
             foreach (var coefficient in Map(spec["stoichiometry"]))
             {
-                double value2 = System.Convert.ToDouble(coefficient.Value); stoichiometry[coefficient.Key] = value2;
-                object compound = ((IDictionary)Get(sim, "SelectedCompounds"))[(object)coefficient.Key];
+                double coefficientValue = System.Convert.ToDouble(coefficient.Value); stoichiometry[coefficient.Key] = coefficientValue;
+                object compound = ((IDictionary)Get(sim, "SelectedCompounds"))[coefficient.Key];
                 if (compound == null) throw new ArgumentException("Reaction compound not selected: " + coefficient.Key);
-                molecularMass += value2 * System.Convert.ToDouble(Get(compound, "Molar_Weight"));
+                molecularMass += coefficientValue * System.Convert.ToDouble(Get(compound, "Molar_Weight"));
                 IDictionary compoundElements = Get(compound, "Elements") as IDictionary;
                 if (compoundElements == null || compoundElements.Count == 0) { elementsComplete = false; continue; }
-                IDictionaryEnumerator items = compoundElements.GetEnumerator();
-                try { while (items.MoveNext()) { DictionaryEntry item = (DictionaryEntry)items.Current; string element = Text(item.Key); elements[element] = (elements.ContainsKey(element) ? elements[element] : 0) + value2 * System.Convert.ToDouble(item.Value); } }
-                finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
+                foreach (DictionaryEntry item in compoundElements) { string element = Text(item.Key); elements[element] = (elements.ContainsKey(element) ? elements[element] : 0) + coefficientValue * System.Convert.ToDouble(item.Value); }
             }
             if (!elementsComplete) throw new ArgumentException("Element data missing: cannot validate reaction " + Text(spec["key"]));
             foreach (var element in elements) if (Math.Abs(element.Value) > 1e-8) throw new ArgumentException("Unbalanced reaction element " + element.Key + ": " + Text(spec["key"]));
@@ -539,11 +502,11 @@ internal class DwsimRunner
     }
     private static object Settings(object obj)
     {
-        var settings = Dict(); foreach (object item in (IEnumerable)Parameters(obj)) { var value = Map(item); settings[Text(value["name"])] = value["value"]; }
+        var settings = Dict(); foreach (object item in Parameters(obj)) { var value = Map(item); settings[Text(value["name"])] = value["value"]; }
         IDictionary specs = Get(obj, "Specs") as IDictionary;
-        if (specs != null) { var values = Dict(); IDictionaryEnumerator items = specs.GetEnumerator(); try { while (items.MoveNext()) { DictionaryEntry spec = (DictionaryEntry)items.Current; values[Text(spec.Key)] = Scalars(spec.Value); } } finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); } settings["column_specs"] = values; }
+        if (specs != null) { var values = Dict(); foreach (DictionaryEntry spec in specs) values[Text(spec.Key)] = Scalars(spec.Value); settings["column_specs"] = values; }
         IList stages = Get(obj, "Stages") as IList; if (stages != null) { var values = new List<object>(); foreach (object stage in stages) values.Add(Dict("id", Get(stage, "ID"), "pressure_pa", Get(stage, "P"), "efficiency", Get(stage, "Efficiency"))); settings["stages"] = values; }
-        IDictionary streams = Get(obj, "MaterialStreams") as IDictionary; if (streams != null) { var values = Dict(); IDictionaryEnumerator items = streams.GetEnumerator(); try { while (items.MoveNext()) { DictionaryEntry stream = (DictionaryEntry)items.Current; values[Text(stream.Key)] = Scalars(stream.Value); } } finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); } settings["material_streams"] = values; }
+        IDictionary streams = Get(obj, "MaterialStreams") as IDictionary; if (streams != null) { var values = Dict(); foreach (DictionaryEntry stream in streams) values[Text(stream.Key)] = Scalars(stream.Value); settings["material_streams"] = values; }
         if (obj.GetType().Name == "Splitter") settings["ratios"] = Get(obj, "Ratios"); if (obj.GetType().Name == "ShortcutColumn") foreach (string name in new[] { "m_lightkey", "m_heavykey", "m_lightkeymolarfrac", "m_heavykeymolarfrac", "m_refluxratio", "m_condenserpressure", "m_boilerpressure", "m_N", "m_Nmin", "m_Rmin", "m_Qc", "m_Qb" }) settings[name] = Get(obj, name);
         object structured = ReadAnnotation(obj); if (structured != null) settings["structured_spec"] = structured; return settings;
     }
@@ -568,9 +531,7 @@ internal class DwsimRunner
     private static object ReactionData(object sim)
     {
         var result = new List<object>();
-        IDictionaryEnumerator items = ((IDictionary)Get(sim, "Reactions")).GetEnumerator();
-        try { while (items.MoveNext()) { DictionaryEntry item = (DictionaryEntry)items.Current; result.Add(Scalars(item.Value)); } }
-        finally { IDisposable disposable = items as IDisposable; if (disposable != null) disposable.Dispose(); }
+        foreach (DictionaryEntry item in (IDictionary)Get(sim, "Reactions")) result.Add(Scalars(item.Value));
         return result;
     }
     private static bool ColumnConnection(object sim, Dictionary<string, object> model, Dictionary<string, object> link)
@@ -597,13 +558,13 @@ internal class DwsimRunner
             IList stages = (IList)Get(obj, "Stages"); double top = System.Convert.ToDouble(column["top_pressure_pa"]), bottom = System.Convert.ToDouble(column["bottom_pressure_pa"]);
             for (int i = 0; i < stages.Count; i++) { Set(stages[i], "P", top + (bottom - top) * i / (stages.Count - 1)); Set(stages[i], "Efficiency", column["stage_efficiency"]); }
             foreach (var feed in Map(column["feed_stages"])) Call(obj, "SetStreamFeedStage", Text(Get(Find(sim, feed.Key), "Name")), System.Convert.ToInt32(feed.Value) - 1);
-            IDictionary specs = (IDictionary)Get(obj, "Specs"); foreach (string key in new[] { "C", "R" }) { var value = Map(column[key == "C" ? "condenser_spec" : "reboiler_spec"]); object columnSpec = specs[(object)key]; Set(columnSpec, "SType", value["type"]); Set(columnSpec, "SpecValue", value["value"]); Set(columnSpec, "SpecUnit", value["unit"]); if (Text(value["component"]) != "") { Set(columnSpec, "ComponentID", value["component"]); int index = 0; foreach (DictionaryEntry compound in (IDictionary)Get(sim, "SelectedCompounds")) { if (Text(compound.Key) == Text(value["component"])) break; index++; } Set(columnSpec, "ComponentIndex", index); } }
+            IDictionary specs = (IDictionary)Get(obj, "Specs"); foreach (string key in new[] { "C", "R" }) { var value = Map(column[key == "C" ? "condenser_spec" : "reboiler_spec"]); object columnSpec = specs[key]; Set(columnSpec, "SType", value["type"]); Set(columnSpec, "SpecValue", value["value"]); Set(columnSpec, "SpecUnit", value["unit"]); if (Text(value["component"]) != "") { Set(columnSpec, "ComponentID", value["component"]); int index = 0; foreach (DictionaryEntry compound in (IDictionary)Get(sim, "SelectedCompounds")) { if (Text(compound.Key) == Text(value["component"])) break; index++; } Set(columnSpec, "ComponentIndex", index); } }
             Set(obj, "CreateSolverConvergengeReport", true);
         }
         if (mode == "shortcut") { Set(obj, "m_lightkey", spec["light_key"]); Set(obj, "m_heavykey", spec["heavy_key"]); Set(obj, "m_lightkeymolarfrac", spec["light_key_in_bottoms"]); Set(obj, "m_heavykeymolarfrac", spec["heavy_key_in_distillate"]); Set(obj, "m_refluxratio", spec["reflux_ratio"]); Set(obj, "m_condenserpressure", spec["pressure_pa"]); Set(obj, "m_boilerpressure", spec["pressure_pa"]); }
         if (mode == "split_ratios") { IList ratios = (IList)Get(obj, "Ratios"); ratios.Clear(); foreach (object ratio in (IEnumerable)spec["ratios"]) ratios.Add(System.Convert.ToDouble(ratio)); while (ratios.Count < 3) ratios.Add(0.0); }
         if (mode == "recycle") { object parameters = Get(obj, "ConvergenceParameters"); foreach (string[] pair in new[] { new[] { "temperature_tolerance_k", "Temperatura" }, new[] { "pressure_tolerance_pa", "Pressao" }, new[] { "mass_flow_tolerance_kg_s", "VazaoMassica" }, new[] { "composition_tolerance", "Composicao" } }) if (Value(spec, pair[0], null) != null) Set(parameters, pair[1], spec[pair[0]]); }
-        if (mode == "reaction") { string requested = Text(spec["reaction_set"]); object selected = null; IDictionaryEnumerator sets = ((IDictionary)Get(sim, "ReactionSets")).GetEnumerator(); try { while (sets.MoveNext()) { DictionaryEntry set = (DictionaryEntry)sets.Current; if (Text(set.Key) == requested || Text(Get(set.Value, "Name")) == requested || Text(Get(set.Value, "ID")) == requested) selected = set.Value; } } finally { IDisposable disposable = sets as IDisposable; if (disposable != null) disposable.Dispose(); } if (selected == null) throw new ArgumentException("Reaction set not found: " + requested); Set(obj, "ReactionSetID", Get(selected, "ID")); }
+        if (mode == "reaction") { string requested = Text(spec["reaction_set"]); object selected = null; foreach (DictionaryEntry set in (IDictionary)Get(sim, "ReactionSets")) if (Text(set.Key) == requested || Text(Get(set.Value, "Name")) == requested || Text(Get(set.Value, "ID")) == requested) selected = set.Value; if (selected == null) throw new ArgumentException("Reaction set not found: " + requested); Set(obj, "ReactionSetID", Get(selected, "ID")); }
         Remember(obj, spec);
     }
 }
