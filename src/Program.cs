@@ -184,20 +184,20 @@ internal class DwsimRunner
         var seen = new HashSet<string>();
         foreach (DictionaryEntry item in Objects(sim))
         {
-        var graphic = Get(item.Value, "GraphicObject");
-        var connectors = new List<object>();
-        foreach (string name in new[] { "InputConnectors", "OutputConnectors" }) if (Get(graphic, name) is IEnumerable) foreach (object connector in (IEnumerable)Get(graphic, name)) connectors.Add(connector);
-        connectors.Add(Get(graphic, "EnergyConnector"));
-        foreach (object connector in connectors)
-        {
-            if (connector == null || !object.Equals(Get(connector, "IsAttached"), true)) continue;
-            object link = Get(connector, "AttachedConnector");
-            string source = Text(Get(Get(link, "AttachedFrom"), "Tag"));
-            string target = Text(Get(Get(link, "AttachedTo"), "Tag"));
-            string key = source + "|" + target;
-            if (source == "" || target == "" || !seen.Add(key)) continue;
-            result.Add(Dict("source", source, "target", target, "source_port", Get(link, "AttachedFromConnectorIndex"), "target_port", Get(link, "AttachedToConnectorIndex")));
-        }
+            var graphic = Get(item.Value, "GraphicObject");
+            var connectors = new List<object>();
+            foreach (string name in new[] { "InputConnectors", "OutputConnectors" }) if (Get(graphic, name) is IEnumerable) foreach (object connector in (IEnumerable)Get(graphic, name)) connectors.Add(connector);
+            connectors.Add(Get(graphic, "EnergyConnector"));
+            foreach (object connector in connectors)
+            {
+                if (connector == null || !object.Equals(Get(connector, "IsAttached"), true)) continue;
+                object link = Get(connector, "AttachedConnector");
+                string source = Text(Get(Get(link, "AttachedFrom"), "Tag"));
+                string target = Text(Get(Get(link, "AttachedTo"), "Tag"));
+                string key = source + "|" + target;
+                if (source == "" || target == "" || !seen.Add(key)) continue;
+                result.Add(Dict("source", source, "target", target, "source_port", Get(link, "AttachedFromConnectorIndex"), "target_port", Get(link, "AttachedToConnectorIndex")));
+            }
         }
         return result;
     }
